@@ -9,16 +9,9 @@ using System.CodeDom;
 using System.IO;
 using System.Linq;
 using System.Windows;
-using Common.Interfaces.Core.Nodes;
 using Common.Interfaces.Core.Aud;
-using Common.Interfaces.Core.Diags;
-using Common.Interfaces.Core.Operators;
 using Common.Interfaces.Core.Common;
-using Common.Interfaces.Dialogs;
 using Common.Interfaces.Enums;
-using Common.Interfaces.Events;
-using Common.Interfaces.Nodes;
-using Common.Interfaces.Diagnostics;
 using Common.Interfaces.Enums;
 
 

@@ -57,6 +57,9 @@ namespace Cores.Core.Aud
             }
 
             m_calChanged = true;
+            var file = Path.Combine(GetCalDir(), transducerId + ".cal");
+            if (File.Exists(file))
+                File.Delete(file);
         }
 
         private string GetCalDir(string dirPath = null)

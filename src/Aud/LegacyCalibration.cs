@@ -9,12 +9,8 @@ using Common.Interfaces.Enums;
 using Seldavex.MvvmTools.Helpers.Implementations;
 using Seldavex.MvvmTools.Collections.Interfaces;
 using System.Collections.Generic;
-using Common.Interfaces.Nodes;
 using Common.Interfaces.Core.Common;
-using Common.Interfaces.Core.Diags;
-using Common.Interfaces.Core.Substitute;
 using Common.Interfaces.Enums;
-using Common.Interfaces.Nodes;
 using Common.Interfaces.Enums;
 using Cores.Core.Common;
 

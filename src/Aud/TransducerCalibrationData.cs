@@ -3,13 +3,9 @@ using Common.Interfaces.Core.Common;
 using Common.Interfaces.Enums;
 using System;
 using System.Collections.Generic;
-using Common.Interfaces.Core.Nodes;
 using Common.Interfaces.Core.Aud;
 using Common.Interfaces.Core.Common;
-using Common.Interfaces.Core.Diags;
-using Common.Interfaces.Core.Substitute;
 using Common.Interfaces.Enums;
-using Common.Interfaces.Nodes;
 
 
 namespace Cores.Core.Aud

@@ -586,6 +586,12 @@ namespace Cores.Core.Aud
 
             public override object ReadJson(JsonReader reader, Type objectType, object existingValue, JsonSerializer serializer)
             {
+                if (objectType == typeof(IObservableCollection<ITransducer>))
+                {
+                    serializer.Populate(reader, existingValue);
+                    return existingValue;
+                }
+
                 if (objectType == typeof(ITransducer))
                 {
                     return serializer.Deserialize<Transducer>(reader);
