@@ -136,13 +136,13 @@ namespace Cores.Core.RemHit
 
       NoiseFloor = null;
 
+      Mode = LevelRegulatorMode.None;
+
       State = state;
       ProcessState = processState;
 
       m_testSignal.IsCalibrating = false;
       m_skipCycles = 0;
-
-      Mode = LevelRegulatorMode.None;
     }
 
     //---------------------------------------------------------------------------------------

@@ -4,7 +4,6 @@ using Common.Data.Helpers.Calc;
 using Common.Interfaces.Core.Common;
 using Common.Interfaces.Core.RemHit;
 using Common.Interfaces.Enums;
-using Extensions;
 
 namespace Cores.Core.RemHit
 {

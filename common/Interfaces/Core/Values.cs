@@ -71,3 +71,81 @@ namespace Common.Interfaces.Core.Common
         public object Data { get; }
     }
 }
+
+namespace Common.Interfaces.Core.Common
+{
+    /// <summary>A spectrum point of the reference (input) and probe (output) microphones in dB.</summary>
+    public struct ProbePoint
+    {
+        public ProbePoint(int frequency, double input, double output)
+        {
+            Frequency = frequency;
+            Input = input;
+            Output = output;
+        }
+
+        public ProbePoint(ProbePoint point) : this(point.Frequency, point.Input, point.Output)
+        {
+        }
+
+        public int Frequency { get; set; }
+        public double Input { get; set; }
+        public double Output { get; set; }
+
+        [JsonIgnore]
+        public double Reference => Input;
+
+        [JsonIgnore]
+        public double Probe => Output;
+    }
+
+    /// <summary>A gain (or level) in dB at a frequency.</summary>
+    public class GainPoint
+    {
+        public GainPoint()
+        {
+        }
+
+        public GainPoint(int frequency, double gain)
+        {
+            Frequency = frequency;
+            Gain = gain;
+        }
+
+        /// <summary>The gain from the reference to the probe microphone.</summary>
+        public GainPoint(ProbePoint point) : this(point.Frequency, point.Output - point.Input)
+        {
+        }
+
+        public int Frequency { get; set; }
+        public double Gain { get; set; }
+
+        [JsonIgnore]
+        public double Level
+        {
+            get => Gain;
+            set => Gain = value;
+        }
+
+        public void CopyTo(GainPoint target)
+        {
+            target.Frequency = Frequency;
+            target.Gain = Gain;
+        }
+    }
+
+    public class RemHitMicrophoneData
+    {
+        public string Serial { get; set; }
+        public double Value { get; set; }
+        public DateTime? CalibrationTime { get; set; }
+    }
+
+    public class RemHitCalibrationData
+    {
+        public System.Collections.Generic.IDictionary<RemHitCalibrationType, RemHitMicrophoneData> Data { get; set; }
+            = new System.Collections.Generic.Dictionary<RemHitCalibrationType, RemHitMicrophoneData>();
+        public string DeviceSerial { get; set; }
+        public GainPoint[] ReferenceCurve { get; set; }
+    }
+}

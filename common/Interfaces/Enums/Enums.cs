@@ -191,3 +191,103 @@ namespace Common.Interfaces.Enums
         SuiteHit
     }
 }
+
+namespace Common.Interfaces.Enums
+{
+    public enum LevelRegulatorMode
+    {
+        None,
+        Passive,
+        Regulated,
+        ActiveRegulation,
+        ActivePlayAndGain,
+        BackPlay
+    }
+
+    public static class LevelRegulatorModeExtensions
+    {
+        /// <summary>Every mode but None runs the measuring branch, the passive ones too.</summary>
+        public static bool IsActive(this LevelRegulatorMode mode) => mode != LevelRegulatorMode.None;
+
+        /// <summary>Modes that measure without regulating the signal.</summary>
+        public static bool IsPassive(this LevelRegulatorMode mode)
+            => mode == LevelRegulatorMode.None || mode == LevelRegulatorMode.Passive || mode == LevelRegulatorMode.Regulated;
+    }
+
+    public enum RegulationState
+    {
+        None,
+        Stopped,
+        AdujstingStart,
+        AdujstingRegulating,
+        Measuring,
+        LevelReached,
+        TooMuchNoise,
+        ProbeOverload,
+        Ready,
+        Finished
+    }
+
+    public static class RegulationStateExtensions
+    {
+        /// <summary>The states that stop the regulation with the signal at its minimum.</summary>
+        public static bool Error(this RegulationState state)
+            => state == RegulationState.LevelReached || state == RegulationState.TooMuchNoise || state == RegulationState.ProbeOverload;
+    }
+
+    public enum RegulationProcessState
+    {
+        None,
+        WaitingForNewRms,
+        WaitingForStablePeriod,
+        WaitingForMeasurement,
+        DeterminateTarget,
+        MeasuredTooLow,
+        MeasuredTooHigh,
+        NoiseFloorOk,
+        Measuring,
+        Running,
+        Finished
+    }
+
+    public enum WeightingType
+    {
+        None,
+        A,
+        C
+    }
+
+    public enum RemHitCalibrationType
+    {
+        BTE,
+        ITE
+    }
+
+    public enum VocalEffortType
+    {
+        Normal,
+        Custom,
+        Raised,
+        Raised60,
+        Raised70,
+        Shout
+    }
+
+    public static class VocalEffortTypeExtensions
+    {
+        public static VocalEffortType ToVocalEffortType(this int level) => ((double)level).ToVocalEffortType();
+
+        /// <summary>
+        /// The vocal effort of a speech level in dB SPL, split halfway between the ANSI S3.5 effort levels
+        /// (normal 62.4, raised 68.3, loud 74.9, shout 82.3 dB).
+        /// </summary>
+        public static VocalEffortType ToVocalEffortType(this double level)
+        {
+            if (level < 65)
+                return VocalEffortType.Normal;
+            if (level < 72)
+                return VocalEffortType.Raised60;
+            return level < 79 ? VocalEffortType.Raised70 : VocalEffortType.Shout;
+        }
+    }
+}
