@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using Common.Interfaces.Enums;
 using Common.Interfaces.Hardware;
@@ -70,10 +71,7 @@ namespace Common.Interfaces.Core.Common
         public IHardware Hardware { get; }
         public object Data { get; }
     }
-}
 
-namespace Common.Interfaces.Core.Common
-{
     /// <summary>A spectrum point of the reference (input) and probe (output) microphones in dB.</summary>
     public struct ProbePoint
     {
@@ -143,8 +141,8 @@ namespace Common.Interfaces.Core.Common
 
     public class RemHitCalibrationData
     {
-        public System.Collections.Generic.IDictionary<RemHitCalibrationType, RemHitMicrophoneData> Data { get; set; }
-            = new System.Collections.Generic.Dictionary<RemHitCalibrationType, RemHitMicrophoneData>();
+        public IDictionary<RemHitCalibrationType, RemHitMicrophoneData> Data { get; set; }
+            = new Dictionary<RemHitCalibrationType, RemHitMicrophoneData>();
         public string DeviceSerial { get; set; }
         public GainPoint[] ReferenceCurve { get; set; }
     }

@@ -181,19 +181,13 @@ namespace Common.Interfaces.Enums
         FreeField,
         DiffuseField
     }
-}
 
-namespace Common.Interfaces.Enums
-{
     public enum ModuleId
     {
         SuiteRem,
         SuiteHit
     }
-}
 
-namespace Common.Interfaces.Enums
-{
     public enum LevelRegulatorMode
     {
         None,
