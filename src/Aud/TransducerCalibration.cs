@@ -105,7 +105,7 @@ namespace Cores.Core.Aud
             JsonTools.AllowInvalid = true;
             var loaded = JsonTools.Load(this, path, new JsonCalibrationConverter(), new StringEnumConverter());
             JsonTools.AllowInvalid = false;
-            return loaded || (TransducerManager != null && LegacyCalibration.LoadLegacyCalibrationFile(path, this, TransducerManager.Transducers));
+            return loaded || LegacyCalibration.LoadLegacyCalibrationFile(path, this, TransducerManager.Transducers);
         }
 
         public bool Export(string path)
