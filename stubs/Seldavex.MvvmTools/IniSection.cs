@@ -9,6 +9,8 @@ namespace Seldavex.MvvmTools.Helpers.Implementations
     {
         private readonly string m_path;
         private readonly string m_section;
+        private List<string> m_lines;
+        private bool m_read;
 
         public IniSection(string path, string section)
         {
@@ -21,8 +23,18 @@ namespace Seldavex.MvvmTools.Helpers.Implementations
         {
         }
 
-        /// <summary>The section's lines (comments and blank lines left out), null when the section is absent.</summary>
+        /// <summary>The section's lines (comments and blank lines left out), null when the section is absent; read once.</summary>
         private List<string> Lines()
+        {
+            if (!m_read)
+            {
+                m_lines = Read();
+                m_read = true;
+            }
+            return m_lines;
+        }
+
+        private List<string> Read()
         {
             if (m_section == null || !File.Exists(m_path))
                 return null;
