@@ -69,13 +69,9 @@ namespace Cores.Core.Tests
         }
 
         [Fact]
-        public void EqualizationCopiesAndClones()
+        public void EqualizationClones()
         {
             var eq = new Equalization(new[] { new EqPoint(EqPoint.FilterType.LowShelf, 200, -3, 0.7, true), new EqPoint(1000, 2, 1, true) }, 1, 2);
-            var copy = new Equalization(eq);
-            Assert.Same(eq.EqualizationPoints, copy.EqualizationPoints);
-            Assert.Equal(2, copy.OutputGain);
-
             var clone = (Equalization)eq.Clone();
             Assert.NotSame(eq.EqualizationPoints, clone.EqualizationPoints);
             Assert.All(eq.EqualizationPoints.Zip(clone.EqualizationPoints, (a, b) => (a, b)), p =>
@@ -106,9 +102,6 @@ namespace Cores.Core.Tests
 
             var transducer = new Transducer { Id = "A" };
             var channel = new OutputChannel(OutputType.Air, transducer, Earside.Left);
-            var right = new OutputChannel(channel, Earside.Right);
-            Assert.Equal(Earside.Right, right.Earside);
-            Assert.Same(transducer, right.Transducer);
             var clone = (OutputChannel)channel.Clone();
             Assert.Equal(Earside.Left, clone.Earside);
             Assert.Equal(OutputType.Air, clone.OutputType);

@@ -143,6 +143,7 @@ namespace Cores.Core.Tests
                 Assert.Equal("IP30", manager.GetDefaultTransducer(OutputType.Air2).Id);
 
                 Assert.Equal("BC81", manager.GetTransducerIdFromNoahString("B81"));
+                Assert.Equal("DD45", manager.GetTransducerIdFromNoahString("DD45"));
                 Assert.Equal("Undefined", manager.GetTransducerIdFromNoahString("X1"));
                 Assert.Equal("BC71", manager.GetTransducerFromNoahString("B72", TransducerType.Bone, TransducerSubType.Default).Id);
                 var unknown = manager.GetTransducerFromNoahString("X1", TransducerType.Undefined, TransducerSubType.Insert);

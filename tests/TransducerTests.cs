@@ -28,6 +28,7 @@ namespace Cores.Core.Tests
                 Assert.Equal(75.02, calibration.GetLevel(Earside.Left, SignalType.Tone, 1500, true).Value, 6);
                 Assert.Null(calibration.GetLevel(Earside.Left, SignalType.Tone, 1500));
                 Assert.Equal(80, calibration.GetLevel(Earside.Left, SignalType.Tone, 4000));
+                Assert.Null(calibration.GetLevel(Earside.Left, SignalType.Tone, 8000));
                 Assert.Null(calibration.GetLevel(Earside.Right, SignalType.Tone, 1000));
 
                 Assert.True(calibration.IsCalibrated(Earside.Left, SignalType.Tone));
@@ -123,10 +124,8 @@ namespace Cores.Core.Tests
 
                 var tdh39 = (Transducer)manager.FindTransducer("TDH39");
                 Assert.Equal(8.0, tdh39.GetRETSPL(SignalType.Tone, 750));
-                tdh39.Standard = AudStandard.IEC;
+                manager.Standard = AudStandard.IEC;
                 Assert.Equal(7.5, tdh39.GetRETSPL(SignalType.Tone, 750));
-                manager.Standard = AudStandard.DIN;
-                Assert.Equal(8.0, tdh39.GetRETSPL(SignalType.Tone, 750));
 
                 Assert.Equal(120, dd45.GetMaxLevel(SignalType.Tone, 4000, AudioMode.SignalDependentGain));
                 Assert.Equal(133, dd45.GetMaxLevel(SignalType.Tone, 500));

@@ -288,7 +288,7 @@ namespace Cores.Core.Aud {
 						lower = ck;
 				}
 			}
-			if ((lower == null) || ((lower.Value.Key / frequency) > 2))
+			if ((lower == null) || ((frequency / lower.Value.Key) > 2))
 				return null;
 			return lower.Value.Value;
 		}

@@ -29,7 +29,7 @@ namespace Cores.Core.Aud
         private IDictionary<int, double> m_nbnRETSPLCorrections;
         private IHardware m_hardware;
         private IAudiometerCalibrationStorage m_calibrationStorage;
-        private AudStandard m_standard = AudStandard.IEC;
+        private AudStandard m_standard = AudStandard.DIN;
         [JsonProperty(PropertyName = "Priority")]
         private readonly IList<string> m_priority;
         private List<Transducer> m_adaptations;
