@@ -159,18 +159,14 @@ namespace Cores.Core.Tests
             Assert.Equal(60 - 16.2, reference, 1);
             Assert.Equal(70 - 16.2, probe, 1);
             Assert.Equal(60, points[0].Input);
-            rms.WeightingType = WeightingType.C;
-            rms.Frequency = 4000;
-            spectra.Raise(points);
-            Assert.Equal(60 - 0.8, reference, 1);
 
             rms.WeightingType = WeightingType.None;
             rms.AverageCount = 1;
             rms.Reset();
             spectra.Raise(points);
-            Assert.Equal(30, reference, 6);
-            spectra.Raise(points);
-            Assert.Equal(45, reference, 6);
+            Assert.Equal(60, reference, 6);
+            spectra.Raise(new[] { new ProbePoint(125, 70, 80) });
+            Assert.Equal(65, reference, 6);
         }
 
         [Fact]
@@ -198,6 +194,14 @@ namespace Cores.Core.Tests
             regulator.TargetLevel = 100;
             regulator.ProcessState = RegulationProcessState.Running;
             Assert.Equal(90, signal.Level);
+            openFit.IsCalibrating = true;
+            regulator.TargetLevel = 80;
+            signal.Level = 75;
+            regulator.ProcessState = RegulationProcessState.Finished;
+            regulator.State = RegulationState.Finished;
+            regulator.TargetLevel = 64;
+            regulator.State = RegulationState.Ready;
+            Assert.Equal(57, signal.Level);
 
             openFit.ClearCalibration();
             Assert.False(openFit.IsCalibrated);

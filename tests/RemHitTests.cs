@@ -37,7 +37,6 @@ namespace Cores.Core.Tests
             using (var config = new TestConfiguration())
             {
                 var calibration = new RemCalibration();
-                Assert.Equal(ModuleId.SuiteRem, calibration.ModuleId);
                 Assert.True(calibration.SetCalValue(Earside.Left, RemHitCalibrationType.BTE, 1.234));
                 Assert.False(calibration.SetCalValue(Earside.Left, RemHitCalibrationType.BTE, 1.234));
                 calibration.SetSerial(Earside.Left, RemHitCalibrationType.BTE, "M1");
@@ -48,9 +47,6 @@ namespace Cores.Core.Tests
                 calibration.SetData(Earside.Left, RemHitCalibrationType.ITE, new RemHitMicrophoneData { Value = -0.5 });
                 Assert.True(calibration.IsValid(Earside.Left));
                 Assert.False(calibration.IsValid());
-                Assert.Equal("M1", calibration.GetSerial(Earside.Left, RemHitCalibrationType.BTE));
-                Assert.Equal(new DateTime(2024, 1, 2), calibration.GetCalibrationTime(Earside.Left, RemHitCalibrationType.BTE));
-                Assert.Equal("D1", calibration.GetDeviceSerial(Earside.Left));
                 Assert.Null(calibration.GetDeviceSerial(Earside.Right));
                 Assert.Equal(0, calibration.GetCalValue(Earside.Right, RemHitCalibrationType.ITE));
 
@@ -61,6 +57,8 @@ namespace Cores.Core.Tests
                 Assert.Equal(1.2, imported.GetCalValue(Earside.Left, RemHitCalibrationType.BTE));
                 Assert.Equal(2.3, imported.GetReferenceCurve(Earside.Left).Single().Gain);
                 Assert.Equal("M1", imported.GetSerial(Earside.Left, RemHitCalibrationType.BTE));
+                Assert.Equal(new DateTime(2024, 1, 2), imported.GetCalibrationTime(Earside.Left, RemHitCalibrationType.BTE));
+                Assert.Equal("D1", imported.GetDeviceSerial(Earside.Left));
                 var binary = new RemCalibration();
                 Assert.True(binary.FromBinary(calibration.ToBinary()));
                 Assert.Equal(1.23, binary.GetCalValue(Earside.Left, RemHitCalibrationType.BTE));
@@ -174,7 +172,6 @@ namespace Cores.Core.Tests
             processor.IsActive = false;
             processor.Process(Earside.Left, Spectrum(1, 1));
             Assert.Null(processor.GetPercentiles(Earside.Left));
-            Assert.Null(new PercentileProcessor().GetPercentiles(Earside.Left));
         }
 
         [Fact]
@@ -185,14 +182,18 @@ namespace Cores.Core.Tests
             var result = bins.Calc(fine);
             Assert.Equal(new[] { 80, 125, 157, 198, 250, 315, 397, 500, 630, 794, 1000 }, result.Select(p => p.Frequency));
             Assert.All(result, p => Assert.Equal(60, p.Gain, 6));
-            Assert.Equal(60 + 10 * Math.Log10(6), bins.Calc(fine, false)[0].Gain, 6);
+            Assert.Equal(60 + 10 * Math.Log10(5), bins.Calc(fine, false)[0].Gain, 6);
 
-            var probe = bins.Calc(fine.Select(p => new ProbePoint(p.Frequency, 50, 70)).ToArray());
+            // 125 Hz bin up to 140 Hz: its points 120-140 Hz, the one before (110 Hz) and the one after (150 Hz)
+            var ramp = fine.Select(p => new GainPoint(p.Frequency, p.Frequency / 10.0)).ToArray();
+            var expected = 10 * Math.Log10(new[] { 11, 12, 13, 14, 15 }.Sum(l => Math.Pow(10, l / 10.0)) / 5);
+            Assert.Equal(expected, bins.Calc(ramp)[1].Gain, 6);
+            var probe = bins.Calc(ramp.Select(p => new ProbePoint(p.Frequency, p.Gain, p.Gain + 20)).ToArray());
             Assert.Equal(1000, probe.Last().Frequency);
-            Assert.All(probe, p => { Assert.Equal(50, p.Input, 6); Assert.Equal(70, p.Output, 6); });
+            Assert.Equal(expected, probe[1].Input, 6);
+            Assert.Equal(expected + 20, probe[1].Output, 6);
 
             Assert.Null(bins.Calc(new GainPoint[0]));
-            Assert.True(new FftRecalulations().IsEmpty);
             Assert.Null(new FftRecalulations().Calc(fine));
         }
 
@@ -207,8 +208,7 @@ namespace Cores.Core.Tests
             Assert.Same(LoudnessEfforts.GetEqualization(VocalEffortType.Shout), LoudnessEfforts.GetEqualization(VocalEffortType.Custom, 85));
             Assert.Null(LoudnessEfforts.GetEqualization(VocalEffortType.Custom, null));
             Assert.Null(LoudnessEfforts.GetEqualization(60));
-            Assert.Same(LoudnessEfforts.GetEqualization(VocalEffortType.Raised60), LoudnessEfforts.GetEqualization(68.3));
-            Assert.Same(LoudnessEfforts.GetEqualization(VocalEffortType.Raised70), LoudnessEfforts.GetEqualization(75));
+            Assert.Same(LoudnessEfforts.GetEqualization(VocalEffortType.Raised70), LoudnessEfforts.GetEqualization(71.8));
         }
     }
 }

@@ -117,6 +117,7 @@ namespace Cores.Core.RemHit
                 Bin b = m_bins[bin];
                 double power = 0.0;
                 int n = 0;
+                int first = p;
 
                 while (p < points.Length && points[p].Frequency <= b.High)
                 {
@@ -132,9 +133,9 @@ namespace Cores.Core.RemHit
                         power += Db2Pow(points[p].Level);
                         n += 1;
                     }
-                    if (p != 0)
+                    if (first != 0)
                     {
-                        power += Db2Pow(points[p - 1].Level);
+                        power += Db2Pow(points[first - 1].Level);
                         n += 1;
                     }
                 }
@@ -164,6 +165,7 @@ namespace Cores.Core.RemHit
                 double pI = 0.0;
                 double pO = 0.0;
                 int n = 0;
+                int first = p;
 
                 while (p < points.Length && points[p].Frequency <= b.High)
                 {
@@ -181,10 +183,10 @@ namespace Cores.Core.RemHit
                         pO += Db2Pow(points[p].Output);
                         n += 1;
                     }
-                    if (p != 0)
+                    if (first != 0)
                     {
-                        pI += Db2Pow(points[p - 1].Input);
-                        pO += Db2Pow(points[p - 1].Output);
+                        pI += Db2Pow(points[first - 1].Input);
+                        pO += Db2Pow(points[first - 1].Output);
                         n += 1;
                     }
                 }

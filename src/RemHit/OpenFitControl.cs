@@ -151,7 +151,7 @@ namespace Cores.Core.RemHit
             KeyValuePair<double, double>? nearest = null;
             foreach (KeyValuePair<double, double> kv in m_levels[SignalType])
             {
-                if (nearest.HasValue && level - nearest.Value.Key <= level - kv.Key) continue;
+                if (nearest.HasValue && Math.Abs(level - nearest.Value.Key) <= Math.Abs(level - kv.Key)) continue;
                 nearest = kv;
             }
             if (!nearest.HasValue) return null;

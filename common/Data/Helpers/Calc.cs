@@ -45,10 +45,10 @@ namespace Common.Data.Helpers.Calc
             probe = 10 * Math.Log10(p);
         }
 
-        /// <summary>Exponential average: the average moved by alpha towards the value; a NaN average starts at the value.</summary>
+        /// <summary>Exponential average: the average moved by alpha towards the value; a NaN or 0 average (not started) starts at the value.</summary>
         public static double AverageLinear(double value, double average, double alpha)
         {
-            return double.IsNaN(average) ? value : average + alpha * (value - average);
+            return double.IsNaN(average) || average == 0 ? value : average + alpha * (value - average);
         }
     }
 

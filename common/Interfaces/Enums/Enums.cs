@@ -277,11 +277,11 @@ namespace Common.Interfaces.Enums
         /// </summary>
         public static VocalEffortType ToVocalEffortType(this double level)
         {
-            if (level < 65)
+            if (level < 65.35)
                 return VocalEffortType.Normal;
-            if (level < 72)
+            if (level < 71.6)
                 return VocalEffortType.Raised60;
-            return level < 79 ? VocalEffortType.Raised70 : VocalEffortType.Shout;
+            return level < 78.6 ? VocalEffortType.Raised70 : VocalEffortType.Shout;
         }
     }
 }
