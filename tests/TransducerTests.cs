@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using Common.Interfaces.Core.Aud;
 using Common.Interfaces.Core.Common;
 using Common.Interfaces.Enums;
@@ -75,7 +77,8 @@ namespace Cores.Core.Tests
                 var path = config.Write("IP30.cal", string.Join("\n",
                     "[Settings]", "Version=1.2", "Signature=OldHW", "Standard=ISO389_1", "Coupler=HA-2", "NormCoupler=IEC60318-4",
                     "[Left]", "Serial=L1", "TimeStamp=2020-01-02 03:04:05", "Environment=22 °C, 1000 hPa, 45 %",
-                    "0=800", "1000=700", "2000=720", "NBNCalibration=1000:30", "SWNCalibration=20", "ExtInputCalibration=10"));
+                    "0=800", "1000=700", "2000=720", "NBNCalibration=1000:30", "SWNCalibration=20", "ExtInputCalibration=10",
+                    "[Right]", "0=790", "SWNCalibration="));
                 var calibration = new TransducerCalibration();
                 Assert.True(calibration.Import(path));
                 Assert.Equal("IP30", calibration.TransducerId);
@@ -92,6 +95,9 @@ namespace Cores.Core.Tests
                 Assert.Equal(80 - 6.1 + 5.5, calibration.GetLevel(Earside.Left, SignalType.Mlb, 0).Value, 6);
                 Assert.Equal(82 - 5.0, calibration.GetLevel(Earside.Left, SignalType.Swn, 0).Value, 6);
                 Assert.Equal(81 - 7.5, calibration.GetLevel(Earside.Left, SignalType.Speech, 0).Value, 6);
+                // no or an empty noise and speech entry: not calibrated
+                Assert.Null(calibration.GetLevel(Earside.Right, SignalType.Swn, 0));
+                Assert.Null(calibration.GetLevel(Earside.Right, SignalType.Speech, 0));
 
                 File.WriteAllText(path, "[Settings]\nVersion=2.0\n");
                 Assert.False(new TransducerCalibration().Import(path));
@@ -111,7 +117,7 @@ namespace Cores.Core.Tests
                 var dd45 = (Transducer)manager.FindTransducer("DD45");
                 Assert.Equal(6.0, dd45.GetRETSPL(SignalType.Tone, 1000));
                 Assert.Equal(7.0, dd45.GetRETSPL(SignalType.Tone, 1250));
-                Assert.Equal(0, dd45.GetRETSPL(SignalType.Tone, 1250, false));
+                Assert.Throws<Exception>(() => dd45.GetRETSPL(SignalType.Tone, 1250, false));
                 Assert.Equal(18.5, dd45.GetRETSPL(SignalType.Speech, 500));
 
                 var ip30 = (Transducer)manager.FindTransducer("IP30");
@@ -162,22 +168,38 @@ namespace Cores.Core.Tests
         {
             using (var config = new TestConfiguration())
             {
-                config.Write("Install/corr.json", "{ \"Name\": \"DD45\", \"Corrections\": { \"1000\": 1.5, \"2000\": 2.5 } }");
+                config.Write("Install/Data/env.json", "{ \"Temperature\": { \"1000\": 0.1 }, \"Humidity\": { \"1000\": 0.01 } }");
+                config.Write("Install/Data/corr.json", "{ \"Name\": \"DD45\", \"Environment\": \"env.json\", \"Corrections\": { \"1000\": 1.5, \"2000\": 2.5 } }");
                 var json = new Transducer { Id = "A", CalibrationCorrectionFiles = new Dictionary<string, IList<string>> { [""] = new[] { "corr.json" } } };
                 Assert.Equal(2.0, json.GetCalibrationCorrection(SignalType.Tone, 1500, null));
+                Assert.Equal(2.0 + 1.0, json.GetCalibrationCorrection(SignalType.Tone, 1500, new EnvironmentalConditions("33 °C")), 6);
 
                 config.Write("Install/Data/corr.ini", string.Join("\n", "[Corrections]", "Name=DD45", "Microphone=mic.ini", "Environment=env.json",
                     "Current=SN1", "[SN1]", "CalibrationTime=2020-01-01", "1000=15", "2000=2.5"));
                 config.Write("Install/Data/mic.ini", "[Corrections]\nVersion=2\nCurrent=M1\n[M1]\n1000=0.5\n");
-                config.Write("Install/Data/env.json", "{ \"Temperature\": { \"1000\": 0.1 }, \"Humidity\": { \"1000\": 0.01 } }");
                 var ini = new Transducer { Id = "B", CalibrationCorrectionFiles = new Dictionary<string, IList<string>> { [""] = new[] { "missing.ini", "corr.ini" } } };
-                Assert.Equal(2.0, ini.GetCalibrationCorrection(SignalType.Tone, 1000, null), 6);
-                Assert.Equal(2.0 + 1.0 - 0.2, ini.GetCalibrationCorrection(SignalType.Tone, 1000, new EnvironmentalConditions("33 °C, 30 %")), 6);
-                Assert.Equal(2.5 + 0.5 + 1.0, ini.GetCalibrationCorrection(SignalType.Tone, 2000, new EnvironmentalConditions("33 °C")), 6);
+                var culture = Thread.CurrentThread.CurrentCulture;
+                Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+                try
+                {
+                    Assert.Equal(2.0, ini.GetCalibrationCorrection(SignalType.Tone, 1000, null), 6);
+                    Assert.Equal(2.0 + 1.0 - 0.2, ini.GetCalibrationCorrection(SignalType.Tone, 1000, new EnvironmentalConditions("33 °C, 30 %")), 6);
+                    Assert.Equal(2.5 + 0.5 + 1.0, ini.GetCalibrationCorrection(SignalType.Tone, 2000, new EnvironmentalConditions("33 °C")), 6);
+                }
+                finally
+                {
+                    Thread.CurrentThread.CurrentCulture = culture;
+                }
 
                 var none = new Transducer { Id = "C", CalibrationCorrectionFiles = new Dictionary<string, IList<string>> { [""] = new[] { "missing.json" } } };
                 Assert.Equal("Cannot load calibration correction file for transducer C",
                     Assert.Throws<Exception>(() => none.GetCalibrationCorrection(SignalType.Tone, 1000, null)).Message);
+                Assert.Throws<Exception>(() => none.GetCalibrationCorrection(SignalType.Tone, 1000, null));
+
+                // only the microphone file has corrections
+                config.Write("Install/Data/nocorr.ini", "[Corrections]\nMicrophone=mic.ini\nCurrent=SN2\n[SN2]\n");
+                var micOnly = new Transducer { Id = "D", CalibrationCorrectionFiles = new Dictionary<string, IList<string>> { [""] = new[] { "nocorr.ini" } } };
+                Assert.Throws<Exception>(() => micOnly.GetCalibrationCorrection(SignalType.Tone, 1000, null));
             }
         }
 

@@ -29,6 +29,8 @@ namespace Cores.Core.Aud
                     foreach (var file in Directory.GetFiles(folder, "*.json"))
                     {
                         var signal = LoadSignal(file);
+                        if (signal == null)
+                            continue;
                         if ((signal.SignalType & CustomSignalType.Transducer) == 0)
                             signal.Signal = custSignal++;
                         else
@@ -44,8 +46,7 @@ namespace Cores.Core.Aud
         private CustomSignal LoadSignal(string path)
         {
             CustomSignal signal = new CustomSignal();
-            JsonTools.Load(signal, path, new StringEnumConverter());
-            return signal;
+            return JsonTools.Load(signal, path, new StringEnumConverter()) ? signal : null;
         }
 
         public string GetFile(SignalType signal)

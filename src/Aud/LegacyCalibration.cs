@@ -118,12 +118,22 @@ namespace Cores.Core.Aud
 
     private static void ParseSWN(string swnString, Earside earside, TransducerCalibration cal)
     {
+      if (string.IsNullOrEmpty(swnString))
+      {
+        return;
+      }
+
       var localPlateau = cal.GetLevel(earside, SignalType.Mlb, 0, true).GetValueOrDefault() + Convert.ToDouble(swnString, CultureInfo.InvariantCulture) / 10.0;
       cal.SetLevel(earside, SignalType.Swn, 0, localPlateau);
     }
 
     private static void ParseSpeech(string spString, Earside earside, TransducerCalibration cal)
     {
+      if (string.IsNullOrEmpty(spString))
+      {
+        return;
+      }
+
       var localPlateau = cal.GetLevel(earside, SignalType.Mlb, 0, true).GetValueOrDefault() + Convert.ToDouble(spString, CultureInfo.InvariantCulture) / 10.0;
       cal.SetLevel(earside, SignalType.Speech, 0, localPlateau);
     }
@@ -137,7 +147,7 @@ namespace Cores.Core.Aud
         {
           continue;
         }
-        if (!double.TryParse(parts[1], out var level))
+        if (!double.TryParse(parts[1], NumberStyles.Float, CultureInfo.InvariantCulture, out var level))
         {
           continue;
         }

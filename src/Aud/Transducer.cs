@@ -206,7 +206,7 @@ namespace Cores.Core.Aud {
 				Couplers = m_parentTransducer.Couplers;
 			if (IsDefault(RETSPLs))
 				RETSPLs = m_parentTransducer.RETSPLs;
-			if (IsDefault(RETSPL_IEC))
+			if (IsDefault(RETSPLsIEC))
 				RETSPLsIEC = m_parentTransducer.RETSPLsIEC;
 			if (IsDefault(NarrowbandMaskingCorrections))
 				NarrowbandMaskingCorrections = m_parentTransducer.NarrowbandMaskingCorrections;
@@ -241,7 +241,7 @@ namespace Cores.Core.Aud {
 			if (standard == AudStandard.IEC && RETSPL_IEC != null)
 				retspl = FindLevel(frequency, FindRETSPLs(m_retspls_iec, couplerId), interpolate);
 			if (retspl == null)
-				retspl = FindLevel(frequency, FindRETSPLs(m_retspls, couplerId), interpolate).GetValueOrDefault();
+				retspl = FindLevel(frequency, FindRETSPLs(m_retspls, couplerId), interpolate);
 			if (retspl == null)
 				throw new Exception("RETSPLs are not loaded for transducer " + Id);
 			return retspl.Value;
@@ -275,11 +275,11 @@ namespace Cores.Core.Aud {
 				if (ck.Key != 0) {
 					if (ck.Key > frequency) {
 						if (lower == null) {
-							if ((ck.Key / frequency) > 2)
+							if (((double)ck.Key / frequency) > 2)
 								return null;			// Unterer Metrics-Wert zu weit entfernt, daher eher keine Interpolation möglich
 							return ck.Value;
 						}
-						if ((ck.Key / lower.Value.Key) > 2)
+						if (((double)ck.Key / lower.Value.Key) > 2)
 							return null;				// In diesem Bereich ist Interpolation sicher nicht sinnvoll
 						if (interpolate)
 							return Calc.Interpolate(frequency, lower.Value.Key, lower.Value.Value, ck.Key, ck.Value);
@@ -288,7 +288,7 @@ namespace Cores.Core.Aud {
 						lower = ck;
 				}
 			}
-			if ((lower == null) || ((frequency / lower.Value.Key) > 2))
+			if ((lower == null) || (((double)frequency / lower.Value.Key) > 2))
 				return null;
 			return lower.Value.Value;
 		}
@@ -373,6 +373,7 @@ namespace Cores.Core.Aud {
 					}
 				}
 				if ((m_calibrationCorrections == null) || m_calibrationCorrections.IsEmpty) {
+					m_calibrationCorrections = null;
 					throw new Exception("Cannot load calibration correction file for transducer " + Id);
 				}
 			}

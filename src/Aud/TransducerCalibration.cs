@@ -102,9 +102,16 @@ namespace Cores.Core.Aud
         /// <summary>Reads a .cal file, else a legacy INI calibration.</summary>
         public bool Import(string path)
         {
+            bool loaded;
             JsonTools.AllowInvalid = true;
-            var loaded = JsonTools.Load(this, path, new JsonCalibrationConverter(), new StringEnumConverter());
-            JsonTools.AllowInvalid = false;
+            try
+            {
+                loaded = JsonTools.Load(this, path, new JsonCalibrationConverter(), new StringEnumConverter());
+            }
+            finally
+            {
+                JsonTools.AllowInvalid = false;
+            }
             return loaded || LegacyCalibration.LoadLegacyCalibrationFile(path, this, TransducerManager.Transducers);
         }
 

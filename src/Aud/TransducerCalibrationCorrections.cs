@@ -59,10 +59,19 @@ namespace Cores.Core.Aud {
 			if (!System.IO.File.Exists(path))
 				return false;
 			JsonTools.AllowInvalid = true;
-			var res = JsonTools.Load(corrections, path);
-			JsonTools.AllowInvalid = false;
+			bool res;
+			try {
+				res = JsonTools.Load(corrections, path);
+			} finally {
+				JsonTools.AllowInvalid = false;
+			}
 			if (!res)
 				LoadIni(path, corrections);
+			if (!string.IsNullOrEmpty(corrections.Environment)) {
+				var d = new CalibrationEnvironmentCorrections();
+				if (d.Load(Path.Combine(Path.GetDirectoryName(path), corrections.Environment)))
+					corrections.m_envCorrections = d;
+			}
 			if (!string.IsNullOrEmpty(corrections.Microphone)) {
 				var f = Path.Combine(Path.GetDirectoryName(path), corrections.Microphone);
 				if (File.Exists(f)) {
@@ -70,7 +79,7 @@ namespace Cores.Core.Aud {
 					Load(f, corrections.m_extraCorrections);
 				}
 			}
-			if (corrections.m_extraCorrections?.m_corrections != null) {
+			if ((corrections.m_extraCorrections?.m_corrections != null) && (corrections.m_corrections != null)) {
 				foreach (var c in corrections.m_corrections.ToArray()) {
 					var d = Transducer.FindLevel(c.Key, corrections.m_extraCorrections.m_corrections);
 					if (d != null)
@@ -102,7 +111,7 @@ namespace Cores.Core.Aud {
 					corrections.CalibrationTime = DateTime.Parse(parts[1], CultureInfo.InvariantCulture);
 				else {
 					int txFreq = Convert.ToInt32(parts[0]);
-					if (double.TryParse(parts[1], out var ve)) {
+					if (double.TryParse(parts[1], NumberStyles.Float, CultureInfo.InvariantCulture, out var ve)) {
 						if ((version < 2) && !parts[1].Contains("."))
 							ve /= 10;
 						if (corrections.m_corrections == null)
@@ -110,11 +119,6 @@ namespace Cores.Core.Aud {
 						corrections.m_corrections.Add(txFreq, ve);
 					}
 				}
-			}
-			if (!string.IsNullOrEmpty(corrections.Environment)) {
-				var d = new CalibrationEnvironmentCorrections();
-				if (d.Load(Path.Combine(Path.GetDirectoryName(path), corrections.Environment)))
-					corrections.m_envCorrections = d;
 			}
 			return true;
 		}

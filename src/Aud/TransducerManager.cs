@@ -501,14 +501,14 @@ namespace Cores.Core.Aud
                     return false;
                 }
 
-                if (Path.GetExtension(ofd.FileName).Equals(".cal"))
+                if (Path.GetExtension(ofd.FileName).Equals(".cal", StringComparison.OrdinalIgnoreCase))
                 {
                     if (!LoadFile(ofd.FileName))
                     {
                         return false;
                     }
                 }
-                else if (Path.GetExtension(ofd.FileName).Equals(".set"))
+                else if (Path.GetExtension(ofd.FileName).Equals(".set", StringComparison.OrdinalIgnoreCase))
                 {
                     LoadDir(Path.GetDirectoryName(ofd.FileName));
                 }

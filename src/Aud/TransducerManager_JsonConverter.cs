@@ -264,7 +264,7 @@ namespace Cores.Core.Aud
                 throw new JsonSerializationException($"Parsing exception, token: {jToken}");
 
             var jArray = jToken as JArray;
-            if (jArray.Count < 2)
+            if (jArray.Count < (jArray.First?.Type == JTokenType.String ? 3 : 2))
                 throw new JsonSerializationException($"Parsing exception, token: {jToken}");
 
             var filterType = EqPoint.FilterType.HighPass;
