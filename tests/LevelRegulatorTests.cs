@@ -98,15 +98,19 @@ namespace Cores.Core.Tests
                             processStates.Add(loop.Regulator.ProcessState);
                 };
                 loop.Signal.Level = 60;
-                loop.Regulator.ProbeLimit = 50;
                 loop.Regulator.Mode = LevelRegulatorMode.Passive;
                 loop.WaitFor(() => loop.Regulator.State == RegulationState.Measuring);
                 Assert.Equal(60, loop.Signal.Level);
                 Assert.True(loop.Signal.IsPlaying);
-                Assert.Contains(RegulationState.ProbeOverload, loop.States);
                 lock (processStates)
                     Assert.Equal(new[] { RegulationProcessState.WaitingForNewRms, RegulationProcessState.WaitingForStablePeriod,
                         RegulationProcessState.WaitingForMeasurement, RegulationProcessState.None }, processStates.ToArray());
+
+                // the probe over its limit stops the measurement with the signal at its minimum
+                loop.Regulator.ProbeLimit = 50;
+                loop.WaitFor(() => loop.Regulator.Mode == LevelRegulatorMode.None, 5);
+                Assert.Equal(RegulationState.ProbeOverload, loop.Regulator.State);
+                Assert.Equal(20, loop.Signal.Level);
             }
         }
 

@@ -1,10 +1,12 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
 using Common.Config.TestSettings.Rem.Common;
 using Common.Interfaces.Core.Common;
 using Common.Interfaces.Enums;
+using Common.Interfaces.Hardware;
 using Common.SuiteTools;
 using Cores.Core.Common;
 using Cores.Core.Rem;
@@ -22,6 +24,15 @@ namespace Cores.Core.Tests
             public RemCalibration() : base(1, 2)
             {
             }
+
+            public void Saved(IHardware hardware) => SaveTelemetry("Rem", "Saved", hardware);
+        }
+
+        private class Telemetry : ITelemetryControl
+        {
+            public readonly List<(string name, object value)> Data = new List<(string name, object value)>();
+            public IDictionary<string, object> ToDictionary(string id, string serial) => new Dictionary<string, object> { ["Id"] = id };
+            public void Event(string tag, string action, IEnumerable<(string name, object value)> data) => Data.AddRange(data);
         }
 
         private class HitCalibration : BaseRemHitCalibration, IHitCalibration
@@ -84,6 +95,15 @@ namespace Cores.Core.Tests
                 SuiteProps.UnRegister(notifier);
                 Assert.Equal(ModuleId.SuiteRem, changed.ModuleId);
                 Assert.Same(hardware, changed.Hardware);
+
+                // telemetry passes over a microphone set to no data
+                calibration.SetData(Earside.Left, RemHitCalibrationType.ITE, null);
+                calibration.SetCalValue(Earside.Left, RemHitCalibrationType.BTE, 3);
+                var telemetry = new Telemetry();
+                SuiteProps.Register<ITelemetryControl>(telemetry);
+                calibration.Saved(hardware);
+                SuiteProps.UnRegister(telemetry);
+                Assert.Contains(("LeftBTE", (object)3.0), telemetry.Data);
             }
         }
 
@@ -148,16 +168,16 @@ namespace Cores.Core.Tests
         [Fact]
         public void PercentilesOverTime()
         {
-            var processor = new PercentileProcessor(new[] { 10, 50, 90 }) { ProcessInput = true };
+            var processor = new PercentileProcessor(new[] { 10, 50, 90, 100 }) { ProcessInput = true };
             foreach (var level in new[] { 5, 3, 9, 1, 7, 2, 10, 4, 8, 6 })
                 processor.Process(Earside.Left, Spectrum(level, level + 50));
             processor.ProcessLtas(Earside.Left, Spectrum(40, 30));
 
             var points = processor.GetPercentiles(Earside.Left);
             Assert.Equal(new[] { 500, 1000 }, points.Select(p => p.Frequency));
-            Assert.Equal(new double[] { 2, 6, 10 }, points[0].OutputPercentiles);
-            Assert.Equal(new double[] { 3, 7, 11 }, points[1].OutputPercentiles);
-            Assert.Equal(new double[] { 52, 56, 60 }, points[0].InputPercentiles);
+            Assert.Equal(new double[] { 2, 6, 10, 10 }, points[0].OutputPercentiles);
+            Assert.Equal(new double[] { 3, 7, 11, 11 }, points[1].OutputPercentiles);
+            Assert.Equal(new double[] { 52, 56, 60, 60 }, points[0].InputPercentiles);
             Assert.Equal(41, points[1].OutputLtas);
             Assert.Equal(30, points[1].InputLtas);
 
@@ -165,13 +185,20 @@ namespace Cores.Core.Tests
             Thread.Sleep(400);
             foreach (var level in new[] { 20, 30 })
                 processor.Process(Earside.Left, Spectrum(level, 0));
-            Assert.Equal(new double[] { 20, 30, 30 }, processor.GetPercentiles(Earside.Left)[0].OutputPercentiles);
+            Assert.Equal(new double[] { 20, 30, 30, 30 }, processor.GetPercentiles(Earside.Left)[0].OutputPercentiles);
 
             processor.Reset();
             Assert.Null(processor.GetPercentiles(Earside.Left));
             processor.IsActive = false;
             processor.Process(Earside.Left, Spectrum(1, 1));
             Assert.Null(processor.GetPercentiles(Earside.Left));
+
+            // inputs switched on after the outputs were kept
+            var later = new PercentileProcessor(new[] { 50 });
+            later.Process(Earside.Left, Spectrum(1, 2));
+            later.ProcessInput = true;
+            later.Process(Earside.Left, Spectrum(3, 4));
+            Assert.Equal(new double[] { 4 }, later.GetPercentiles(Earside.Left)[0].InputPercentiles);
         }
 
         [Fact]
@@ -195,6 +222,10 @@ namespace Cores.Core.Tests
 
             Assert.Null(bins.Calc(new GainPoint[0]));
             Assert.Null(new FftRecalulations().Calc(fine));
+
+            // a spectrum from 0 Hz: its first bin is limited at 0 Hz
+            var dc = new[] { new GainPoint(0, 60) }.Concat(fine).ToArray();
+            Assert.Equal(0, new FftRecalulations(3, 0, 1000).Calc(dc).First().Frequency);
         }
 
         [Fact]

@@ -94,7 +94,10 @@ namespace Cores.Core.Rem
                     m_data[i].Reset();
                 }
             }
-            m_startTime = DateTime.Now;
+            if (m_data.All(d => d == null || d.Count == 0))
+            {
+                m_startTime = DateTime.Now;
+            }
         }
 
 		static IEnumerable<LinkedListNode<(float, float)>> ListNodes(LinkedList<(float, float)> list)
@@ -155,7 +158,7 @@ namespace Cores.Core.Rem
 
             var data = GetData(earside);
 
-			if (data.Outputs.Count != points.Length)
+			if (data.Outputs.Count != points.Length || (ProcessInput && data.Inputs.Count != points.Length))
             {
                 Reset(earside);
 	            for (int i = 0; i < points.Length; i++)
@@ -252,7 +255,7 @@ namespace Cores.Core.Rem
                 var outputIndex = 0;
                 var j = 0;
 
-                foreach (var p in Percentages.Select(n => (int)((n / 100d) * data.Count)))
+                foreach (var p in Percentages.Select(n => Math.Min((int)((n / 100d) * data.Count), data.Count - 1)))
                 {
                     points[i].OutputPercentiles[j] = GetValue(ref outputNode, ref outputIndex, p);
                     if (ProcessInput)

@@ -74,7 +74,7 @@ namespace Cores.Core.RemHit
     {
       get
       {
-        return 1.0 / (SamplesPerSecond * m_averageAlpha);
+        return m_averageAlpha != 0.0 ? 1.0 / (SamplesPerSecond * m_averageAlpha) : 0.0;
       }
       set
       {
@@ -456,7 +456,10 @@ namespace Cores.Core.RemHit
       if (m_probeLimit.HasValue)
       {
         if (rmsProbe > m_probeLimit && m_probeLimit != null)
-          State = RegulationState.ProbeOverload;
+        {
+          Stop(RegulationState.ProbeOverload);
+          return;
+        }
       }
 
       ProcessNewRms(m_useProbeForRegulation ? rmsProbe : rmsRef);

@@ -157,7 +157,7 @@ namespace Cores.Core.RemHit
             RemHitCore.OnImmediateData += OnNewImmediatePointsAvailable;
             RemHitCore.ProcessRms = true;
             RemHitCore.ProcessStableData = true;
-            m_isActive = true;
+            IsActive = true;
         }
 
         /// <summary>
@@ -170,7 +170,7 @@ namespace Cores.Core.RemHit
             RemHitCore.OnImmediateData -= OnNewImmediatePointsAvailable;
             RemHitCore.ResetState();
             State = TubeCalibratorState.Stopped;
-            m_isActive = false;
+            IsActive = false;
         }
 
         public TubeCalibratorState State
@@ -310,10 +310,10 @@ namespace Cores.Core.RemHit
             }
 
             var points = RemHitCore.GetResultData(earside);
+            SetProbePoints(earside, points);
             var cal = CopyCalibrations(earside);
             cal.Time = DateTime.Now;
             Save(earside, cal);
-            SetProbePoints(earside, points);
 
             if (earside == Earside.Left)
             {

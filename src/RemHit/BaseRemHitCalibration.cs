@@ -113,7 +113,7 @@ namespace Cores.Core.RemHit
       private RemHitCalibrationData EnsureData(Earside earside)
       {
          if (Calibration.TryGetValue(earside, out var cal) && cal != null) return cal;
-         if (!Calibration.ContainsKey(earside)) Calibration[earside] = CreateCalibrationData();
+         Calibration[earside] = CreateCalibrationData();
          return Calibration[earside];
       }
       private RemHitMicrophoneData EnsureData(Earside earside, RemHitCalibrationType micType)
@@ -173,6 +173,7 @@ namespace Cores.Core.RemHit
             var serialSaved = false;
             foreach (var mic in earside.Value.Data)
             {
+               if (mic.Value == null) continue;
                var micTag = mic.Key.ToString();
                if (!serialSaved)
                {

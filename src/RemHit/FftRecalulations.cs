@@ -54,7 +54,7 @@ namespace Cores.Core.RemHit
                     Bin b = new Bin();
                     b.Center = Index2Frequency(i, halfBands);
 
-                    if (b.Center < minFreq)
+                    if (b.Center < Math.Max(minFreq, 1))
                         break;
 
                     b.Low = Index2Frequency(i - 1, halfBands);

@@ -187,25 +187,25 @@ namespace Cores.Core.RemHit
 					m_fftRecalculator = new FftRecalulations(m_octaveBands, points[0].Frequency, points[points.Length - 1].Frequency);
 				}
 				
-				m_fftRecalculator?.Calc(points);
+				var binned = m_fftRecalculator?.Calc(points) ?? points;
 
 				if (m_target != null && FftRecalulations.CalcBandsPerOctave(m_target) != m_octaveBands)
 				{
 					m_target = m_fftRecalculator.Calc(m_target);
 				}
 
-				if (m_target.Length > points.Length)
+				if (m_target.Length > binned.Length)
 				{
-					var minFreq = points.First().Frequency;
-					var maxFreq = points.Last().Frequency;
+					var minFreq = binned.First().Frequency;
+					var maxFreq = binned.Last().Frequency;
 					m_target = m_target.Where(t => t.Frequency >= minFreq && t.Frequency <= maxFreq).ToArray();
-					if (m_target.Length != points.Length)
+					if (m_target.Length != binned.Length)
 					{
 						throw new Exception("Target and measurement points don't match");
 					}
 				}
 
-				Prepare(points);
+				Prepare(binned);
 
 				State = CalibratorState.PreAdjustment;
 			}

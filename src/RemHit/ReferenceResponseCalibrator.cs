@@ -140,8 +140,8 @@ namespace Cores.Core.RemHit
 			Reset();
 			try
 			{
-				RemHitCore.Start(false, earside);
 				IsCalibrating = true;
+				RemHitCore.Start(false, earside);
 			}
 			catch (Exception ex)
 			{
@@ -227,7 +227,7 @@ namespace Cores.Core.RemHit
 			MicPoints = micPoints;
 			if (RemHitCore.IsResultReady && !m_msc && m_averager.Count > m_averager.Number * 3)
 			{
-				Stop();
+				Stop(true);
 			}
 		}
 
