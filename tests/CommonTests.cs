@@ -1,10 +1,12 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Windows.Threading;
 using Common.Config.Suite;
 using Common.Interfaces.Core.Common;
 using Common.Interfaces.Enums;
+using Common.Interfaces.Hardware;
 using Cores.Core.Aud;
 using Cores.Core.Common;
 using Stubs.Hardware;
@@ -107,6 +109,17 @@ namespace Cores.Core.Tests
             Assert.Equal(OutputType.Air, clone.OutputType);
         }
 
+        /// <summary>A device whose status query fails once it is disconnected.</summary>
+        private sealed class DisconnectingDevice : IHardwareDevice
+        {
+            public bool Connected = true;
+            public T GetInterface<T>() where T : class => null;
+            public IEnumerable<OutputType> Outputs => new OutputType[0];
+            public bool IsPowered => Connected ? true : throw new InvalidOperationException("Device disconnected");
+            public string Serial => "SN2";
+            public double LevelLatency => 0;
+        }
+
         [Fact]
         public void PowerMonitorFollowsTheDevice()
         {
@@ -114,14 +127,20 @@ namespace Cores.Core.Tests
             var monitor = new ExternalPowerMonitor(device);
             monitor.IsEnabled = true;
             Assert.True(monitor.IsPowered);
+            var disconnecting = new DisconnectingDevice();
+            var disconnected = new ExternalPowerMonitor(disconnecting) { IsEnabled = true };
+            Assert.True(disconnected.IsPowered);
 
             device.IsPowered = false;
+            disconnecting.Connected = false;
             var frame = new DispatcherFrame();
             var stop = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1.5) };
             stop.Tick += (sender, args) => { stop.Stop(); frame.Continue = false; };
             stop.Start();
             Dispatcher.PushFrame(frame);
             Assert.False(monitor.IsPowered);
+            Assert.False(disconnected.IsPowered);
+            Assert.True(disconnected.IsEnabled);
         }
     }
 }

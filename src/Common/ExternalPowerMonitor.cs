@@ -16,7 +16,14 @@ namespace Cores.Core.Common
 
         private void DispatcherTimerOnTick(object sender, EventArgs eventArgs)
         {
-            IsPowered = m_device.IsPowered;
+            try
+            {
+                IsPowered = m_device.IsPowered;
+            }
+            catch
+            {
+                IsPowered = false;
+            }
         }
 
         public bool IsPowered
