@@ -9,10 +9,7 @@ using System.CodeDom;
 using System.IO;
 using System.Linq;
 using System.Windows;
-using Common.Interfaces.Core.Aud;
 using Common.Interfaces.Core.Common;
-using Common.Interfaces.Enums;
-using Common.Interfaces.Enums;
 
 
 namespace Cores.Core.Aud

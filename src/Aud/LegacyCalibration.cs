@@ -8,10 +8,7 @@ using Common.Interfaces.Core.Aud;
 using Common.Interfaces.Enums;
 using Seldavex.MvvmTools.Helpers.Implementations;
 using Seldavex.MvvmTools.Collections.Interfaces;
-using System.Collections.Generic;
 using Common.Interfaces.Core.Common;
-using Common.Interfaces.Enums;
-using Common.Interfaces.Enums;
 using Cores.Core.Common;
 
 

@@ -3,9 +3,6 @@ using Common.Interfaces.Core.Common;
 using Common.Interfaces.Enums;
 using System;
 using System.Collections.Generic;
-using Common.Interfaces.Core.Aud;
-using Common.Interfaces.Core.Common;
-using Common.Interfaces.Enums;
 
 
 namespace Cores.Core.Aud
