@@ -60,19 +60,19 @@ namespace Cores.Core.Aud
             continue;
           }
 
-          var localPlateau = Transducer.FindLevel(0, offset, false);
+          var broadbandOffset = Transducer.FindLevel(0, offset, false);
 
-          foreach (var pair2 in pair.Value.ToList())
+          foreach (var level in pair.Value.ToList())
           {
-            var val = Transducer.FindLevel(pair2.Key, offset, true);
+            var val = Transducer.FindLevel(level.Key, offset, true);
 
             if (val != null)
             {
-              pair.Value[pair2.Key] = pair2.Value + (double)val * direction;
+              pair.Value[level.Key] = level.Value + (double)val * direction;
             }
-            else if (localPlateau != null)
+            else if (broadbandOffset != null)
             {
-              pair.Value[pair2.Key] = pair2.Value + (double)localPlateau * direction;
+              pair.Value[level.Key] = level.Value + (double)broadbandOffset * direction;
             }
           }
         }

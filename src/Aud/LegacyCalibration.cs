@@ -35,13 +35,13 @@ namespace Cores.Core.Aud
 
       cal.HardwareId = iniFile.ReadString("Signature");
       var id = Path.GetFileNameWithoutExtension(path);
-      var transId = transducers.FirstOrDefault(t => t.Id == id) ?? transducers.FirstOrDefault(t => t.Name == id);
-      if (transId == null)
+      var transducer = transducers.FirstOrDefault(t => t.Id == id) ?? transducers.FirstOrDefault(t => t.Name == id);
+      if (transducer == null)
       {
         return false;
       }
 
-      cal.TransducerId = transId.Id;
+      cal.TransducerId = transducer.Id;
 
       var str = iniFile.ReadString("Standard");
       if (Enum.TryParse<AudStandard>(str, out var standard))
@@ -65,16 +65,16 @@ namespace Cores.Core.Aud
         var earside = earsides[j];
         cal.SetSerial(earside, earsideSection.ReadString("Serial"));
         cal.SetDeviceSerial(earside, earsideSection.ReadString("DeviceSerial"));
-        var str2 = earsideSection.ReadString("TimeStamp");
-        if (!string.IsNullOrEmpty(str2) && DateTime.TryParse(str2, CultureInfo.InvariantCulture, DateTimeStyles.None, out var time))
+        var value = earsideSection.ReadString("TimeStamp");
+        if (!string.IsNullOrEmpty(value) && DateTime.TryParse(value, CultureInfo.InvariantCulture, DateTimeStyles.None, out var time))
         {
           cal.SetTime(earside, time);
         }
 
-        str2 = earsideSection.ReadString("Environment");
-        if (!string.IsNullOrEmpty(str2))
+        value = earsideSection.ReadString("Environment");
+        if (!string.IsNullOrEmpty(value))
         {
-          cal.SetEnvironment(earside, new EnvironmentalConditions(str2));
+          cal.SetEnvironment(earside, new EnvironmentalConditions(value));
         }
 
         //Tone settings
@@ -98,17 +98,17 @@ namespace Cores.Core.Aud
         return;
       }
 
-      var strArray = nbnString.Split(',');
-      foreach (var str in strArray)
+      var entries = nbnString.Split(',');
+      foreach (var entry in entries)
       {
-        var strArray2 = str.Split(':');
-        var key = Convert.ToInt32(strArray2[0]);
-        var localPlateau = cal.GetLevel(earside, SignalType.Tone, key, true);
-        if (!localPlateau.HasValue)
+        var parts = entry.Split(':');
+        var key = Convert.ToInt32(parts[0]);
+        var toneLevel = cal.GetLevel(earside, SignalType.Tone, key, true);
+        if (!toneLevel.HasValue)
         {
           continue;
         }
-        var level = localPlateau.Value + Convert.ToDouble(strArray2[1], CultureInfo.InvariantCulture) / 10.0;
+        var level = toneLevel.Value + Convert.ToDouble(parts[1], CultureInfo.InvariantCulture) / 10.0;
         cal.SetLevel(earside, SignalType.Nbn, key, level);
       }
     }
@@ -120,8 +120,8 @@ namespace Cores.Core.Aud
         return;
       }
 
-      var localPlateau = cal.GetLevel(earside, SignalType.Mlb, 0, true).GetValueOrDefault() + Convert.ToDouble(swnString, CultureInfo.InvariantCulture) / 10.0;
-      cal.SetLevel(earside, SignalType.Swn, 0, localPlateau);
+      var level = cal.GetLevel(earside, SignalType.Mlb, 0, true).GetValueOrDefault() + Convert.ToDouble(swnString, CultureInfo.InvariantCulture) / 10.0;
+      cal.SetLevel(earside, SignalType.Swn, 0, level);
     }
 
     private static void ParseSpeech(string spString, Earside earside, TransducerCalibration cal)
@@ -131,8 +131,8 @@ namespace Cores.Core.Aud
         return;
       }
 
-      var localPlateau = cal.GetLevel(earside, SignalType.Mlb, 0, true).GetValueOrDefault() + Convert.ToDouble(spString, CultureInfo.InvariantCulture) / 10.0;
-      cal.SetLevel(earside, SignalType.Speech, 0, localPlateau);
+      var level = cal.GetLevel(earside, SignalType.Mlb, 0, true).GetValueOrDefault() + Convert.ToDouble(spString, CultureInfo.InvariantCulture) / 10.0;
+      cal.SetLevel(earside, SignalType.Speech, 0, level);
     }
 
     private static void ParseTone(IList<string> calStrings, Earside earside, TransducerCalibration cal)
@@ -244,7 +244,7 @@ namespace Cores.Core.Aud
             }
           }
 
-          if (cal.Calibrations.TryGetValue(earside, out var cals2) && cals.TryGetValue(SignalType.Mlb, out var vals2))
+          if (cal.Calibrations.TryGetValue(earside, out var cals2) && cals2.TryGetValue(SignalType.Mlb, out var vals2))
           {
             foreach (var freq in vals2.Keys.ToArray())
             {

@@ -13,9 +13,9 @@ namespace Cores.Core.Aud
             Transducer = transducer;
         }
 
-        public OutputChannel(IOutputChannel outputChannel, Earside? earisde = null)
+        public OutputChannel(IOutputChannel outputChannel, Earside? earside = null)
         {
-            Earside = earisde ?? outputChannel.Earside;
+            Earside = earside ?? outputChannel.Earside;
             OutputType = outputChannel.OutputType;
             Transducer = outputChannel.Transducer;
         }

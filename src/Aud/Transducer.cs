@@ -252,10 +252,10 @@ namespace Cores.Core.Aud {
 		}
 
 		public double GetSignalCorrection(SignalType signal, int frequency) {
-			double field = 0;
+			double correction = 0;
 			if (signal == SignalType.NarrowbandNoise)
-				field += FindLevel(frequency, NarrowbandMaskingCorrections).GetValueOrDefault();
-			return field;
+				correction += FindLevel(frequency, NarrowbandMaskingCorrections).GetValueOrDefault();
+			return correction;
 		}
 
 		public double GetTestCorrection(SignalType signal, int frequency) {
@@ -358,9 +358,9 @@ namespace Cores.Core.Aud {
 			m_calibrationCorrections = new TransducerCalibrationCorrections();
 			if (CalibrationCorrectionFiles == null)
 				return false;
-			if ((Coupler != null) && CalibrationCorrectionFiles.ContainsKey(Coupler.Id) && FindCalibraionFiles(CalibrationCorrectionFiles[Coupler.Id]))
+			if ((Coupler != null) && CalibrationCorrectionFiles.ContainsKey(Coupler.Id) && FindCalibrationFiles(CalibrationCorrectionFiles[Coupler.Id]))
 				return true;
-			if (CalibrationCorrectionFiles.ContainsKey(string.Empty) && FindCalibraionFiles(CalibrationCorrectionFiles[string.Empty]))
+			if (CalibrationCorrectionFiles.ContainsKey(string.Empty) && FindCalibrationFiles(CalibrationCorrectionFiles[string.Empty]))
 				return true;
 			return false;
 		}
@@ -419,7 +419,7 @@ namespace Cores.Core.Aud {
 			return false;
 		}
 
-		private bool FindCalibraionFiles(IList<string> files) {
+		private bool FindCalibrationFiles(IList<string> files) {
 			foreach (var file in files) {
 				if (m_calibrationCorrections.Load(Path.Combine(SuiteProps.Configuration.InstallPath, file)) ||
 					m_calibrationCorrections.Load(Path.Combine(SuiteProps.Configuration.InstallPath, "..", file)) ||

@@ -96,10 +96,10 @@ namespace Cores.Core.Aud {
 			corrections.Microphone = s.ReadString("Microphone");
 			corrections.Environment = s.ReadString("Environment");
 			corrections.Serial = s.ReadString("Serial");
-			string c = s.ReadString("Current");
+			string current = s.ReadString("Current");
 			if (string.IsNullOrEmpty(corrections.Serial))
-				corrections.Serial = c;
-			s = new IniSection(path, c);
+				corrections.Serial = current;
+			s = new IniSection(path, current);
 			var lines = s.ReadSection();
 			if (lines == null)
 				return false;
@@ -110,13 +110,13 @@ namespace Cores.Core.Aud {
 				if (string.Equals(parts[0], "CalibrationTime", StringComparison.OrdinalIgnoreCase))
 					corrections.CalibrationTime = DateTime.Parse(parts[1], CultureInfo.InvariantCulture);
 				else {
-					int txFreq = Convert.ToInt32(parts[0]);
-					if (double.TryParse(parts[1], NumberStyles.Float, CultureInfo.InvariantCulture, out var ve)) {
+					int frequency = Convert.ToInt32(parts[0]);
+					if (double.TryParse(parts[1], NumberStyles.Float, CultureInfo.InvariantCulture, out var correction)) {
 						if ((version < 2) && !parts[1].Contains("."))
-							ve /= 10;
+							correction /= 10;
 						if (corrections.m_corrections == null)
 							corrections.m_corrections = new SortedDictionary<int, double>();
-						corrections.m_corrections.Add(txFreq, ve);
+						corrections.m_corrections.Add(frequency, correction);
 					}
 				}
 			}

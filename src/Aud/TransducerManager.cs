@@ -191,10 +191,10 @@ namespace Cores.Core.Aud
 
         public string GetTransducerIdFromNoahString(string noahName)
         {
-            var noMasker = m_transducers.FirstOrDefault(n => n.NoahName == noahName);
-            if (noMasker != null)
+            var transducer = m_transducers.FirstOrDefault(n => n.NoahName == noahName);
+            if (transducer != null)
             {
-                return noMasker.Id;
+                return transducer.Id;
             }
 
             return "Undefined";
@@ -456,15 +456,15 @@ namespace Cores.Core.Aud
 
             bool LoadDir(string dir)
             {
-                var x = false;
+                var loaded = false;
                 foreach (var file in Directory.GetFiles(dir, "*.cal"))
                 {
                     if (LoadFile(file))
                     {
-                        x = true;
+                        loaded = true;
                     }
                 }
-                return x;
+                return loaded;
             }
 
             if (path != null)
