@@ -212,7 +212,7 @@ namespace Cores.Core.RemHit
         if (value == m_mode)
           return;
 
-        var olfMode = m_mode;
+        var oldMode = m_mode;
 
         m_mode = value;
 
@@ -221,7 +221,7 @@ namespace Cores.Core.RemHit
 
         if (m_mode.IsActive())
         {
-          if (!olfMode.IsActive())
+          if (!oldMode.IsActive())
             SubscribeEvents();
 
           UpdateSignal();
@@ -233,7 +233,7 @@ namespace Cores.Core.RemHit
           m_wrongCount = 0;
           m_rmsLevel = double.NaN;
 
-          if (m_mode == LevelRegulatorMode.ActiveRegulation && olfMode != m_mode)
+          if (m_mode == LevelRegulatorMode.ActiveRegulation && oldMode != m_mode)
           {
             State = RegulationState.None;
             ProcessState = RegulationProcessState.None;

@@ -37,17 +37,17 @@ namespace Cores.Core.RemHit
 
     public virtual object Clone()
     {
-      IProbeResponseCalibration newVersion = new ProbeResponseCalibration(Time, Earside, null);
+      IProbeResponseCalibration clone = new ProbeResponseCalibration(Time, Earside, null);
       if (Points != null)
       {
-        newVersion.Points = new ProbePoint[Points.Length];
+        clone.Points = new ProbePoint[Points.Length];
         for (int i = 0; i < Points.Length; i++)
         {
-          newVersion.Points[i] = new ProbePoint(Points[i]);
+          clone.Points[i] = new ProbePoint(Points[i]);
         }
       }
 
-      return newVersion;
+      return clone;
     }
   }
 }
