@@ -26,8 +26,7 @@ namespace Cores.Core.Common
 
 			// Validate if there is calibration date
 			if (CalibrationDate.HasValue)
-				if (CalibrationDate != null)
-					result+=", "+CalibrationDate.Value.ToShortDateString();
+				result+=", "+CalibrationDate.Value.ToShortDateString();
 
 			return result;
 		}

@@ -455,7 +455,7 @@ namespace Cores.Core.RemHit
 
       if (m_probeLimit.HasValue)
       {
-        if (rmsProbe > m_probeLimit && m_probeLimit != null)
+        if (rmsProbe > m_probeLimit)
         {
           Stop(RegulationState.ProbeOverload);
           return;

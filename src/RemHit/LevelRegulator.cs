@@ -18,8 +18,6 @@ namespace Cores.Core.RemHit
         #endregion private fields
 
 
-        #region public constructor
-
         #region public constructors
 
         public LevelRegulator(ITestSignal testSignal, IFftControl fftControl = null, IRmsMeasurement rmsMeasurement = null)
@@ -34,7 +32,6 @@ namespace Cores.Core.RemHit
         }
 
         #endregion public constructors
-        #endregion public constructor
 
         #region private properties
 
