@@ -238,9 +238,9 @@ namespace Cores.Core.Aud
           {
             foreach (var freq in vals.Keys.ToArray())
             {
-              var a = t.GetRETSPL(AudStandard.ISO389_1, cal.CouplerId, SignalType.Tone, freq);
-              var b = t.GetRETSPL(AudStandard.ISO389_1, cal.NormCouplerId, SignalType.Tone, freq);
-              vals[freq] += b - a;
+              var couplerRetspl = t.GetRETSPL(AudStandard.ISO389_1, cal.CouplerId, SignalType.Tone, freq);
+              var normRetspl = t.GetRETSPL(AudStandard.ISO389_1, cal.NormCouplerId, SignalType.Tone, freq);
+              vals[freq] += normRetspl - couplerRetspl;
             }
           }
 
@@ -248,9 +248,9 @@ namespace Cores.Core.Aud
           {
             foreach (var freq in vals2.Keys.ToArray())
             {
-              var a = t.GetRETSPL(AudStandard.ISO389_1, cal.CouplerId, SignalType.Tone, 1000);
-              var b = t.GetRETSPL(AudStandard.ISO389_1, cal.NormCouplerId, SignalType.Tone, 1000);
-              vals2[freq] += b - a;
+              var couplerRetspl = t.GetRETSPL(AudStandard.ISO389_1, cal.CouplerId, SignalType.Tone, 1000);
+              var normRetspl = t.GetRETSPL(AudStandard.ISO389_1, cal.NormCouplerId, SignalType.Tone, 1000);
+              vals2[freq] += normRetspl - couplerRetspl;
             }
           }
         }
